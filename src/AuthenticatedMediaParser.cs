@@ -119,15 +119,14 @@ sealed class AuthenticatedMediaParser : MediaParserBase
             parseStreamingInfo(ref mInfo, strPageSource, watchUrl);
         }
 
-        // The break leaves the loop right after Remove, so enumeration never goes on over the
-        // changed collection. Only the first entry with an empty MediaUrl is dropped, and entries
-        // after it get no FileSize from this pass.
-        foreach (QualityInfo qualityInfo in mInfo.QualityInfos)
+        // The loop runs over a copy, so every entry with an empty MediaUrl is dropped from the
+        // list and every other entry gets its FileSize.
+        foreach (QualityInfo qualityInfo in new List<QualityInfo>(mInfo.QualityInfos))
         {
             if (string.IsNullOrEmpty(qualityInfo.MediaUrl))
             {
                 mInfo.QualityInfos.Remove(qualityInfo);
-                break;
+                continue;
             }
             // When getMediaSize returns false, FileSize keeps whatever value it already had.
             int Size = 0;
@@ -135,7 +134,7 @@ sealed class AuthenticatedMediaParser : MediaParserBase
                 qualityInfo.FileSize = Size;
         }
 
-        // Fails when no stream variant is left after the empty-url entry was dropped.
+        // Fails when no stream variant is left after the empty-url entries were dropped.
         if (mInfo.QualityInfos.Count <= 0)
             throw new ParsingException();
     }
@@ -262,18 +261,16 @@ sealed class AuthenticatedMediaParser : MediaParserBase
     }
 
     /// <summary>
-    /// The container is chosen from the first three characters of type. For example, "MP4360p"
-    /// gives "MP4" and an MP4 container. A key like "720pWEBM" gives "720", which matches no case
-    /// and leaves ContainetType at its default.
+    /// The container is chosen from the format letters wherever they stand in type. For example,
+    /// "MP4360p" and "720pMP4" give an MP4 container and "720pWEBM" a WEBM one. An FLV key matches
+    /// no case and leaves ContainetType at its default.
     /// </summary>
     private QualityInfo createQualityInfo(string type, string videoUrl, string qulityType)
     {
         QualityInfo qualityInfo = new QualityInfo();
         qualityInfo.MediaUrl = videoUrl;
         qualityInfo.QualityType = qulityType;
-        // Substring(0, 3) throws for a type shorter than three characters; every key produced by
-        // getVarQualityType is at least that long.
-        switch (type.Substring(0, 3))
+        switch (Regex.Match(type, "3GP|MP4|WEB").Value)
         {
             case "3GP":
                 qualityInfo.ContainetType = CommonLib.ContainerType.CONTAINER_TYPE_3GP;
@@ -351,7 +348,7 @@ sealed class AuthenticatedMediaParser : MediaParserBase
     public bool TryLogin(string id, string pw, ref MediaInfo tmpStreamingInfo)
     {
         bool ret = true;
-        string url = "https://accounts.google.com/ServiceLogin?hl=ko&continue=http%3A%2F%2Fwww.youtube.com%2Fsignin%3Fhl%3Dko%26uilel%3D3%26passive%3D1209600%26continue%3Dhttps%253A%252F%252Fwww.youtube.com%252Findex.html%253Fhl%253Dko%2526rct%253Dj%26next%3D%252Findex.html%253Fhl%253Dko%2526rct%253Dj&service=youtube&uilel=3&passive=true";
+        string url = mSignInUrl;
         string loginResponseString = null;
 
         HttpWebRequest loginFirstReq = (HttpWebRequest)HttpWebRequest.Create(url);
@@ -378,7 +375,7 @@ sealed class AuthenticatedMediaParser : MediaParserBase
         {
             string GALX = parseGALX(loginResponseString);
 
-            signInGALX(id, pw, GALX, url, ref tmpStreamingInfo);
+            signInGALX(id, pw, loginResponseString, url, ref tmpStreamingInfo);
         }
         catch (Exception e)
         {
@@ -412,8 +409,8 @@ sealed class AuthenticatedMediaParser : MediaParserBase
             parameters = parameters + inputName + "=" + inputValue + "&";
         }
 
-        // With no <input> in the text, parameters is still null here and this line throws.
-        // TryLogin then reports false.
+        // With no <input> in the sign-in page, parameters is still null here and this line
+        // throws. TryLogin then reports false.
         parameters = parameters.TrimEnd('&');
         parameters = parameters.Replace("Email=", "Email=" + Uri.EscapeDataString(id ?? string.Empty));
         parameters = parameters.Replace("Passwd=", "Passwd=" + Uri.EscapeDataString(pw ?? string.Empty));

@@ -1,0 +1,9 @@
+using System.Net;
+
+namespace CommonLib
+{
+    public class CookieInfo
+    {
+        public CookieContainer Cookies { get; set; }
+    }
+}

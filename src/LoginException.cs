@@ -1,0 +1,8 @@
+using System;
+
+namespace CommonLib
+{
+    public class LoginException : Exception
+    {
+    }
+}
