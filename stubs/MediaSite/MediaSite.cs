@@ -80,9 +80,9 @@ public class MediaSite
         else if (path.StartsWith("/media/"))
         {
             string[] parts = path.Split('/');
-            string variant = mVideos.TryGetValue(parts[2], out video) ? video[3].Split(',').FirstOrDefault(v => v.StartsWith(parts[3] + ":")) : null;
-            if (variant != null && variant.Length > parts[3].Length + 1)
-                media = new byte[int.Parse(variant.Substring(parts[3].Length + 1))];
+            string[] variant = mVideos.ContainsKey(parts[2]) ? variants(mVideos[parts[2]]).FirstOrDefault(v => v[0] == parts[3]) : null;
+            if (variant != null && variant[1].Length > 0)
+                media = new byte[int.Parse(variant[1])];
             else
                 response.StatusCode = 404;
         }
@@ -148,12 +148,20 @@ public class MediaSite
     private static string streamPairs(string[] video, string site)
     {
         List<string> pairs = new List<string>();
-        foreach (string[] variant in video[3].Split(',').Select(v => v.Split(':')).Where(v => v.Length == 2))
+        foreach (string[] variant in variants(video))
         {
             string url = variant[1].Length == 0 ? "" : site + "/media/" + video[0] + "/" + variant[0];
             pairs.Add("&itag=" + variant[0] + "&s=" + Uri.EscapeDataString(url) + "&");
         }
         return string.Join(",", pairs);
+    }
+
+    /// <summary>
+    /// The video's variants as {itag, bytes}; bytes is empty for a variant without an address.
+    /// </summary>
+    private static IEnumerable<string[]> variants(string[] video)
+    {
+        return video[3].Split(',').Select(v => v.Split(':')).Where(v => v.Length == 2);
     }
 
     private static string signInForm(HttpListenerResponse response, string site)
