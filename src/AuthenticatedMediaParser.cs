@@ -230,16 +230,16 @@ sealed class AuthenticatedMediaParser : MediaParserBase
             foreach (string varQualityType in htVarValueTable.Keys)
             {
                 if (varQualityType.Equals("MP4720p"))
-                    mInfo.QualityInfos.Add(createQualityInfo(varQualityType, (string)htVarValueTable[varQualityType], "[240p]"));
+                    mInfo.QualityInfos.Add(createQualityInfo(varQualityType, (string)htVarValueTable[varQualityType], "[720p]"));
                  
                 if (varQualityType.Equals("720pWEBM"))
-                    mInfo.QualityInfos.Add(createQualityInfo(varQualityType, (string)htVarValueTable[varQualityType], "[360p]"));
+                    mInfo.QualityInfos.Add(createQualityInfo(varQualityType, (string)htVarValueTable[varQualityType], "[720p]"));
 
                 if (varQualityType.Equals("360pFLV"))
-                    mInfo.QualityInfos.Add(createQualityInfo(varQualityType, (string)htVarValueTable[varQualityType], "[480p]"));
+                    mInfo.QualityInfos.Add(createQualityInfo(varQualityType, (string)htVarValueTable[varQualityType], "[360p]"));
 
                 if (varQualityType.Equals("480pFLV"))
-                    mInfo.QualityInfos.Add(createQualityInfo(varQualityType, (string)htVarValueTable[varQualityType], "[570p]"));
+                    mInfo.QualityInfos.Add(createQualityInfo(varQualityType, (string)htVarValueTable[varQualityType], "[480p]"));
 
                 if (varQualityType.Equals("720pMP4"))
                     mInfo.QualityInfos.Add(createQualityInfo(varQualityType, (string)htVarValueTable[varQualityType], "[720p]"));
@@ -248,7 +248,7 @@ sealed class AuthenticatedMediaParser : MediaParserBase
                     mInfo.QualityInfos.Add(createQualityInfo(varQualityType, (string)htVarValueTable[varQualityType], "[1080p]"));
 
                 if (varQualityType.Equals("MP4360p"))
-                    mInfo.QualityInfos.Add(createQualityInfo(varQualityType, (string)htVarValueTable[varQualityType], "[720pHD]"));
+                    mInfo.QualityInfos.Add(createQualityInfo(varQualityType, (string)htVarValueTable[varQualityType], "[360p]"));
 
                 if (varQualityType.Equals("3GP144p"))
                     mInfo.QualityInfos.Add(createQualityInfo(varQualityType, (string)htVarValueTable[varQualityType], "[Extension]"));
@@ -559,7 +559,8 @@ sealed class AuthenticatedMediaParser : MediaParserBase
 
     void signInMediaUrl(ref MediaInfo tmpStreamingInfo)
     {
-        TryLogin(tmpStreamingInfo.Login.Login, tmpStreamingInfo.Login.Password, ref tmpStreamingInfo);
+        if (!TryLogin(tmpStreamingInfo.Login.Login, tmpStreamingInfo.Login.Password, ref tmpStreamingInfo))
+            throw new LoginException();
 
     }
 
@@ -766,13 +767,13 @@ sealed class AuthenticatedMediaParser : MediaParserBase
         string configUrl = mYoutubeDomain + getPlayerSource;
 
         List<string> lstVideoInfoKeys = new List<string>();
-        lstVideoInfoKeys.Add("videoUrlMap");
+        lstVideoInfoKeys.Add("title");
 
         System.Collections.Hashtable htVideoInfoValues = new Hashtable();
         if (!WebParser.parseXmlValues(configUrl, lstVideoInfoKeys, out htVideoInfoValues))
             throw new ParsingException();
 
-        mInfo.Title = htVideoInfoValues["videoUrlMap"].ToString();
+        mInfo.Title = htVideoInfoValues["title"].ToString();
 
 
         List<string> lstPlayerInfoKeys = new List<string>();

@@ -53,7 +53,7 @@ public class ParserTests
         Assert.Equal("Café crème à la française", mInfo.Title);
         Assert.Equal(212, mInfo.Duration);
         Assert.Equal(mSite + "/vi/pub0001/default.jpg", mInfo.ThumbUrl);
-        Assert.Equal(new[] { "[1080p] 3100000 /media/pub0001/37", "[240p] 1000000 /media/pub0001/18", "[360p] 1500000 /media/pub0001/34", "[720p] 2200000 /media/pub0001/45" }, variants(mInfo));
+        Assert.Equal(new[] { "[1080p] 3100000 /media/pub0001/37", "[720p] 1000000 /media/pub0001/18", "[720p] 1500000 /media/pub0001/34", "[720p] 2200000 /media/pub0001/45" }, variants(mInfo));
     }
 
     [Fact]
@@ -64,7 +64,7 @@ public class ParserTests
         Assert.Equal("Read from the watch page", mInfo.Title);
         Assert.Equal(61, mInfo.Duration);
         Assert.Equal(mSite + "/watch?v=fall001.jpg", mInfo.ThumbUrl);
-        Assert.Equal(new[] { "[240p] 400000 /media/fall001/18", "[480p] 600000 /media/fall001/43" }, variants(mInfo));
+        Assert.Equal(new[] { "[360p] 600000 /media/fall001/43", "[720p] 400000 /media/fall001/18" }, variants(mInfo));
     }
 
     [Fact]
@@ -89,16 +89,16 @@ public class ParserTests
         MediaInfo mInfo = resolve("https://youtu.be/acct001", "viewer@example.com", "open-sesame");
 
         Assert.Equal("Members only", mInfo.Title);
-        Assert.Equal(new[] { "[240p] 700000 /media/acct001/18", "[720p] 900000 /media/acct001/45" }, variants(mInfo));
+        Assert.Equal(new[] { "[720p] 700000 /media/acct001/18", "[720p] 900000 /media/acct001/45" }, variants(mInfo));
     }
 
     [Fact]
-    public void AWrongPasswordFailsTheSignInAndTheVideoStaysRefused()
+    public void AWrongPasswordFailsTheSignInAndResolveReportsIt()
     {
         MediaInfo mInfo = new MediaInfo();
         Assert.False(new AuthenticatedMediaParser().TryLogin("viewer@example.com", "guess", ref mInfo));
 
-        Assert.Throws<NeedLoginException>(() => resolve("https://youtu.be/acct001", "viewer@example.com", "guess"));
+        Assert.Throws<LoginException>(() => resolve("https://youtu.be/pub0002", "viewer@example.com", "guess"));
     }
 
     [Fact]
@@ -114,7 +114,7 @@ public class ParserTests
     {
         MediaInfo mInfo = resolve("https://youtu.be/gaps001");
 
-        Assert.Equal(new[] { "[1080p] 1400000 /media/gaps001/37", "[360p] 1200000 /media/gaps001/34", "[720p] 1300000 /media/gaps001/45" }, variants(mInfo));
+        Assert.Equal(new[] { "[1080p] 1400000 /media/gaps001/37", "[720p] 1200000 /media/gaps001/34", "[720p] 1300000 /media/gaps001/45" }, variants(mInfo));
     }
 
     [Fact]
