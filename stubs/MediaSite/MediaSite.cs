@@ -127,7 +127,8 @@ public class MediaSite
             return "<h3 id=\"unavailable-message\" class=\"message\"><span dir=\"rtl\">Sign in to watch this video.</span></h3>";
         if (video[1] == "region")
             return "<div id=\"player-unavailable\" class=\"player-width player-height\"><h1>Tough day, eh? This video is not available in your country.</h1></div>";
-        return "<title>" + video[4] + "</title>\n<videoUrlMap>" + streamPairs(video, site) + "</videoUrlMap>\n<script>var config = {\"args\": {\"length_seconds\": \"" + video[2] + "\", \"player\": \"" + streamPairs(video, site) + "\",}}</script>";
+        string pairs = streamPairs(video, site);
+        return "<title>" + video[4] + "</title>\n<videoUrlMap>" + pairs + "</videoUrlMap>\n<script>var config = {\"args\": {\"length_seconds\": \"" + video[2] + "\", \"player\": \"" + pairs + "\",}}</script>";
     }
 
     /// <summary>
