@@ -50,22 +50,22 @@ sealed class AuthenticatedMediaParser : MediaParserBase
         // still fits the patterns in getYoutubeValue.
         mInfo.PageUrl = Uri.UnescapeDataString(mInfo.PageUrl);
         
-        string watchUrl = null;
+        string videoId = null;
         try
         {
-            watchUrl = getYoutubeValue(mInfo.PageUrl);
+            videoId = getYoutubeValue(mInfo.PageUrl);
         }
         catch
         {
             throw new ParsingException();
         }
 
-        if (string.IsNullOrEmpty(watchUrl))
+        if (string.IsNullOrEmpty(videoId))
             throw new ParsingException();
 
         // PageUrl is rebuilt as mYoutubeDomain followed by the extracted value, so the request
         // below uses one form whichever address shape was given.
-        mInfo.PageUrl = mYoutubeDomain + watchUrl;
+        mInfo.PageUrl = mYoutubeDomain + videoId;
 
         string strPageSource = null;
 
@@ -101,7 +101,7 @@ sealed class AuthenticatedMediaParser : MediaParserBase
         bool parse = false;
         try
         {
-            openElementPage(ref mInfo, strPageSource, watchUrl);
+            openElementPage(ref mInfo, strPageSource, videoId);
         }
         catch
         {
@@ -116,7 +116,7 @@ sealed class AuthenticatedMediaParser : MediaParserBase
         {
             // Exceptions from here are not caught, so NeedLoginException, RegionException and
             // ParsingException reach the caller unchanged in type.
-            parseStreamingInfo(ref mInfo, strPageSource, watchUrl);
+            parseStreamingInfo(ref mInfo, strPageSource, videoId);
         }
 
         // The loop runs over a copy, so every entry with an empty MediaUrl is dropped from the
@@ -322,20 +322,20 @@ sealed class AuthenticatedMediaParser : MediaParserBase
     private string getYoutubeValue(string pageUrl)
     {
         string result = null;
-        Match tmpYoutubeValueMatch = Regex.Match(pageUrl, "www.youtube.com/watch\\?v=([^&]*)");
-        Match tmpYoutubeValueMatch2 = Regex.Match(pageUrl, "www.youtube.com/embed/([^&]*)");
-        Match tmpYoutubeValueMatch3 = Regex.Match(pageUrl, "youtu.be/([^&]*)");
-        if (tmpYoutubeValueMatch.Success)
+        Match watchMatch = Regex.Match(pageUrl, "www.youtube.com/watch\\?v=([^&]*)");
+        Match embedMatch = Regex.Match(pageUrl, "www.youtube.com/embed/([^&]*)");
+        Match shortMatch = Regex.Match(pageUrl, "youtu.be/([^&]*)");
+        if (watchMatch.Success)
         {
-            result = tmpYoutubeValueMatch.Groups[1].ToString();
+            result = watchMatch.Groups[1].ToString();
         }
-        else if (tmpYoutubeValueMatch2.Success)
+        else if (embedMatch.Success)
         {
-            result = tmpYoutubeValueMatch2.Groups[1].ToString();
+            result = embedMatch.Groups[1].ToString();
         }
-        else if (tmpYoutubeValueMatch3.Success)
+        else if (shortMatch.Success)
         {
-            result = tmpYoutubeValueMatch3.Groups[1].ToString();
+            result = shortMatch.Groups[1].ToString();
         }
         return result;
     }
