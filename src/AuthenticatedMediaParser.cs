@@ -392,15 +392,15 @@ sealed class AuthenticatedMediaParser : MediaParserBase
     /// are then inserted right after "Email=" and "Passwd=". For example, "Email=&amp;Passwd="
     /// becomes "Email=a%40b.c&amp;Passwd=...".
     /// </summary>
-    private void signInGALX(string id, string pw, string GALX, string loginReferer, ref MediaInfo tmpStreamingInfo)
+    private void signInGALX(string id, string pw, string loginResponseString, string loginReferer, ref MediaInfo tmpStreamingInfo)
     {
-        Match actionMatch = Regex.Match(GALX, "action=\"(.*?)\"");
+        Match actionMatch = Regex.Match(loginResponseString, "action=\"(.*?)\"");
         string requestDataPostUrl = null;
         if (actionMatch.Success)
             requestDataPostUrl = actionMatch.Groups[1].ToString();
 
         string parameters = null;
-        MatchCollection inputMatches = Regex.Matches(GALX, "<input(.*?)>", RegexOptions.Singleline);
+        MatchCollection inputMatches = Regex.Matches(loginResponseString, "<input(.*?)>", RegexOptions.Singleline);
         foreach (Match inputMatch in inputMatches)
         {
             string input = inputMatch.Groups[1].ToString();
@@ -763,8 +763,8 @@ sealed class AuthenticatedMediaParser : MediaParserBase
 
     }
 
-    private void parsePlayerStreamingInfo(ref MediaInfo mInfo, string getPlayerSource) {
-        string configUrl = mYoutubeDomain + getPlayerSource;
+    private void parsePlayerStreamingInfo(ref MediaInfo mInfo, string videoId) {
+        string configUrl = mYoutubeDomain + videoId;
 
         List<string> lstVideoInfoKeys = new List<string>();
         lstVideoInfoKeys.Add("title");
@@ -783,6 +783,6 @@ sealed class AuthenticatedMediaParser : MediaParserBase
         if (WebParser.parseXML(configUrl, "json", lstPlayerInfoKeys, out htPlayerValues) && !string.IsNullOrEmpty(htPlayerValues["length_seconds"].ToString()))
             mInfo.Duration = Convert.ToInt32(htPlayerValues["length_seconds"]);
        
-        mInfo.ThumbUrl = mYoutubeDomain + getPlayerSource + ".jpg";
+        mInfo.ThumbUrl = mYoutubeDomain + videoId + ".jpg";
      }
 }
