@@ -144,11 +144,11 @@ sealed class AuthenticatedMediaParser : MediaParserBase
     /// Maps a numeric stream code to the key that parseVars understands. The code 44 and any
     /// unlisted code give "else", which splitVideoURL discards.
     /// </summary>
-    private string getVarQualityType(int itemNumber)
+    private string getVarQualityType(int itag)
     {
         string varQualityType = String.Empty;           
 
-        switch (itemNumber)
+        switch (itag)
         {
 
             case 13:
@@ -219,12 +219,12 @@ sealed class AuthenticatedMediaParser : MediaParserBase
     /// If the table is missing or empty, nothing is added. Any exception in here surfaces as
     /// ParsingException.
     /// </summary>
-    private void parseVars(ref MediaInfo mInfo, string tmpYoutubeVideoUrl)
+    private void parseVars(ref MediaInfo mInfo, string streamSource)
     {
         try
         {
             Hashtable htVarValueTable = null;
-            if (!splitVideoURL(tmpYoutubeVideoUrl, ref htVarValueTable) || (htVarValueTable == null || htVarValueTable.Count <= 0))
+            if (!splitVideoURL(streamSource, ref htVarValueTable) || (htVarValueTable == null || htVarValueTable.Count <= 0))
                 return;
 
             foreach (string varQualityType in htVarValueTable.Keys)
@@ -265,11 +265,11 @@ sealed class AuthenticatedMediaParser : MediaParserBase
     /// "MP4360p" and "720pMP4" give an MP4 container and "720pWEBM" a WEBM one. An FLV key matches
     /// no case and leaves ContainetType at its default.
     /// </summary>
-    private QualityInfo createQualityInfo(string type, string videoUrl, string qulityType)
+    private QualityInfo createQualityInfo(string type, string videoUrl, string qualityType)
     {
         QualityInfo qualityInfo = new QualityInfo();
         qualityInfo.MediaUrl = videoUrl;
-        qualityInfo.QualityType = qulityType;
+        qualityInfo.QualityType = qualityType;
         switch (Regex.Match(type, "3GP|MP4|WEB").Value)
         {
             case "3GP":
